@@ -42,9 +42,13 @@ namespace SelnoNex.Core
         private byte[] _seal;
         private VaultHeader _header;
 
-        public VaultStore()
+        public VaultStore() : this(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data"))
         {
-            DataDirectory = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data");
+        }
+
+        internal VaultStore(string dataDirectory)
+        {
+            DataDirectory = dataDirectory;
 
             // A previous process may have died between the backup move and the
             // tmp-file move, leaving a consistent vault parked under a .bak name.
@@ -55,7 +59,9 @@ namespace SelnoNex.Core
         public string DataDirectory { get; private set; }
         public string VaultPath { get { return Path.Combine(DataDirectory, "vault.tlr"); } }
         public string SealPath { get { return Path.Combine(DataDirectory, "vault.seal"); } }
-        public bool Exists { get { return File.Exists(VaultPath) && File.Exists(SealPath); } }
+        // Only the vault file decides: a vault whose seal is missing must reach Unlock and its seal
+        // message, not the first-run path that would create a new vault over it.
+        public bool Exists { get { return File.Exists(VaultPath); } }
         public bool IsUnlocked { get { return _vault != null; } }
         public Vault Vault { get { return _vault; } }
 

@@ -253,19 +253,21 @@ namespace SelnoNex.Terminal
         private void Csi(byte b)
         {
             char c = (char)b;
-            // '?' marks a DEC private mode and sends the final byte to Private. '>' is ignored.
+            // '?' marks a DEC private mode and sends the final byte to Private. A sequence with
+            // '>', '=' or '!' is ignored whole, so ESC [ > 4 ; 2 m does not act as SGR 4;2.
             if (c == '?')
             {
                 _csiQ = true;
                 return;
             }
-            if (c == '>')
-            {
-                return;
-            }
-            if (c == '=' || c == '!')
+            if (c == '>' || c == '=' || c == '!')
             {
                 _csiPrivate = c;
+                return;
+            }
+            // Intermediate bytes (space to '/') are skipped, so ESC [ 2 SP q ends at 'q'.
+            if (c >= ' ' && c <= '/')
+            {
                 return;
             }
             if (c >= '0' && c <= '9')
@@ -302,6 +304,7 @@ namespace SelnoNex.Terminal
 
         private void DispatchCsi(char cmd)
         {
+            if (_csiPrivate != '\0') return;
             if (_csiQ)
             {
                 Private(cmd);

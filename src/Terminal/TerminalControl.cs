@@ -526,8 +526,9 @@ namespace SelnoNex.Terminal
             // context; they are not sent to the server.
             if (e.Shift && e.KeyCode == Keys.Prior) { ScrollView(_buffer.Rows - 1); e.Handled = true; return; }
             if (e.Shift && e.KeyCode == Keys.Next) { ScrollView(-(_buffer.Rows - 1)); e.Handled = true; return; }
-            // Any other key returns the view to live output before it is sent.
-            _viewOff = 0; SyncScroll();
+            // Any other key returns the view to live output before it is sent; a modifier pressed
+            // alone is not such a key, or Shift+PageUp and Ctrl+Shift+C could not act on history.
+            if (e.KeyCode != Keys.ShiftKey && e.KeyCode != Keys.ControlKey && e.KeyCode != Keys.Menu) { _viewOff = 0; SyncScroll(); }
             string mapped = MapKey(e);
             // SuppressKeyPress stops OnKeyPress from sending the same key again, for example CR
             // for Enter or 0x01 for Ctrl+A.

@@ -13,8 +13,8 @@ namespace SelnoNex.Ui
     internal sealed class SettingsForm : Form
     {
         private readonly VaultStore _store;
-        private readonly DarkCheckBox _wipe;
-        private readonly DarkTextBox _attempts, _auto, _keep, _font;
+        private readonly DarkCheckBox _wipe, _auto;
+        private readonly DarkTextBox _attempts, _keep, _font;
         private readonly Panel _themePreview;
         private readonly DarkCheckBox _copySelect, _copyRight, _copyShift, _copyCtrlC;
         private readonly DarkTextBox _lockMin;
