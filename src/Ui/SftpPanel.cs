@@ -86,6 +86,9 @@ namespace SelnoNex.Ui
             _client = client;
             _path = "";
             _view.SetItems(new List<Entry>());
+            // Form1 attaches while the panel is still hidden; without a handle the listing's
+            // BeginInvoke would be dropped.
+            if (!IsHandleCreated) CreateHandle();
             Navigate(Home());
         }
 
@@ -100,7 +103,7 @@ namespace SelnoNex.Ui
             _path = "";
             _view.SetItems(new List<Entry>());
             _strip.Visible = false;
-            SetStatus("", false);
+            SetStatus(c != null ? "Отключено." : "", false);
         }
 
         // ------------------------------------------------------------ remote work (any thread)

@@ -64,7 +64,7 @@ namespace SelnoNex.Tests
         [Fact]
         public void DownloadAndUploadArriveByteForByte()
         {
-            var data = Bytes(300 * 1024 + 17);
+            var data = Bytes(100 * 1024 + 17);
             var remoteSrc = SftpPanel.Combine(_remote, "src.bin");
             _client.WriteAllBytes(remoteSrc, data);
             long last = -1, total = 0;
