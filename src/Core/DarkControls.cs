@@ -87,7 +87,7 @@ namespace SelnoNex.Core
                 TextAlign = ContentAlignment.MiddleLeft, Visible = false, Cursor = Cursors.IBeam
             };
             _box.TextChanged += (s, e) => { SyncPlaceholder(); OnTextChanged(e); };
-            _box.GotFocus += (s, e) => { SyncPlaceholder(); Invalidate(); };
+            _box.GotFocus += (s, e) => Invalidate();
             _box.LostFocus += (s, e) => { SyncPlaceholder(); Invalidate(); };
             _box.KeyDown += (s, e) =>
             {
@@ -98,7 +98,6 @@ namespace SelnoNex.Core
             _placeholder.Click += (s, e) => FocusInput();
             Controls.Add(_placeholder);
             Controls.Add(_box);
-            _placeholder.BringToFront();
             Height = 46;
         }
 
@@ -126,9 +125,14 @@ namespace SelnoNex.Core
             set { _placeholder.Text = value; SyncPlaceholder(); }
         }
 
-        public void FocusInput() { _box.Focus(); }
+        public void FocusInput()
+        {
+            _placeholder.Visible = false;
+            _box.Visible = true;
+            _box.Focus();
+        }
 
-        protected override void OnGotFocus(EventArgs e) { base.OnGotFocus(e); _box.Focus(); }
+        protected override void OnGotFocus(EventArgs e) { base.OnGotFocus(e); FocusInput(); }
 
         protected override void OnLayout(LayoutEventArgs e)
         {
@@ -136,7 +140,7 @@ namespace SelnoNex.Core
             // The single-line box keeps its font height; it is centred vertically inside the frame.
             int h = _box.PreferredHeight;
             _box.Bounds = new Rectangle(14, Math.Max(2, (Height - h) / 2), Math.Max(10, Width - 28), h);
-            _placeholder.Bounds = _box.Bounds;
+            _placeholder.Bounds = new Rectangle(_box.Left, 2, _box.Width, Math.Max(h, Height - 4));
         }
 
         protected override void OnPaint(PaintEventArgs e)
@@ -147,9 +151,15 @@ namespace SelnoNex.Core
             Theme.PaintInput(g, ClientRectangle, _box.Focused);
         }
 
+        /// <summary>
+        /// The placeholder takes the box's place rather than lying over it, since sibling z-order
+        /// is not kept on every platform; a click on it brings the box back.
+        /// </summary>
         private void SyncPlaceholder()
         {
-            _placeholder.Visible = !string.IsNullOrEmpty(_placeholder.Text) && _box.TextLength == 0 && !_box.Focused;
+            bool show = !string.IsNullOrEmpty(_placeholder.Text) && _box.TextLength == 0 && !_box.Focused;
+            _placeholder.Visible = show;
+            _box.Visible = !show;
         }
     }
 }

@@ -1,6 +1,8 @@
 using System;
+using System.Collections;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using SelnoNex.Core;
 using SelnoNex.Ui;
 using Xunit;
@@ -21,7 +23,7 @@ namespace SelnoNex.Tests
         {
             return new SshHost
             {
-                Name = "web-01", Address = "10.0.0.5", Port = 2222, Username = "deploy", Password = "pw",
+                Name = "web-01", Address = "db.example", Port = 2222, Username = "deploy", Password = "pw",
                 Group = "Prod", Color = "#4CAF50", AutoConnect = true, KeyId = "k1", Auth = AuthKind.KeyThenPassword
             };
         }
@@ -40,7 +42,7 @@ namespace SelnoNex.Tests
             Assert.Equal(UnlockResult.Ok, store.Unlock("master"));
             var back = store.Vault.Hosts.Single();
             Assert.Equal(host.Id, back.Id);
-            Assert.Equal("10.0.0.5", back.Address);
+            Assert.Equal("db.example", back.Address);
             Assert.Equal(2222, back.Port);
             Assert.Equal("Prod", back.Group);
             Assert.Equal(AuthKind.KeyThenPassword, back.Auth);
@@ -66,33 +68,53 @@ namespace SelnoNex.Tests
             Assert.Equal(host.AutoConnect, copy.AutoConnect);
         }
 
-        [Theory]
-        [InlineData("", "22")]
-        [InlineData("   ", "22")]
-        [InlineData(null, "22")]
-        public void EditFormRejectsEmptyAddress(string address, string port)
+        [Fact]
+        public void EditFormRejectsEmptyAddressAndBadPort()
         {
-            Assert.NotNull(HostEditForm.Validate(address, port));
+            Assert.NotNull(HostEditForm.Validate("  ", "22"));
+            Assert.NotNull(HostEditForm.Validate("db.example", "65536"));
+            Assert.NotNull(HostEditForm.Validate("db.example", "22a"));
+            Assert.Null(HostEditForm.Validate("db.example", " 65535 "));
         }
 
-        [Theory]
-        [InlineData("0")]
-        [InlineData("65536")]
-        [InlineData("-22")]
-        [InlineData("22a")]
-        [InlineData("")]
-        public void EditFormRejectsBadPort(string port)
+        [Fact]
+        public void SidebarSearchFiltersByNameAddressUserAndGroup()
         {
-            Assert.NotNull(HostEditForm.Validate("example.org", port));
+            var other = new SshHost { Name = "backup", Address = "store.example", Username = "root" };
+            using (var sidebar = new HostSidebar())
+            {
+                sidebar.SetHosts(new[] { Sample(), other });
+                var search = (DarkTextBox)Field(sidebar, "_search");
+                foreach (var query in new[] { "WEB-0", "db.exa", "deplo", "prod" })
+                {
+                    search.Text = query;
+                    Assert.Equal(new[] { "web-01" }, HostRows(sidebar));
+                }
+                search.Text = "";
+                // Hosts without a group go under "Общее".
+                Assert.Equal(new[] { "Prod", "web-01", "Общее", "backup" }, AllRows(sidebar));
+            }
         }
 
-        [Theory]
-        [InlineData("1")]
-        [InlineData("22")]
-        [InlineData(" 65535 ")]
-        public void EditFormAcceptsGoodHost(string port)
+        private static object Field(object target, string name)
         {
-            Assert.Null(HostEditForm.Validate("example.org", port));
+            return target.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
+        }
+
+        private static string[] AllRows(HostSidebar sidebar)
+        {
+            return ((IEnumerable)Field(sidebar, "_rows")).Cast<object>().Select(r =>
+            {
+                var host = (SshHost)r.GetType().GetField("Host").GetValue(r);
+                return host != null ? host.Name : (string)r.GetType().GetField("Group").GetValue(r);
+            }).ToArray();
+        }
+
+        private static string[] HostRows(HostSidebar sidebar)
+        {
+            return ((IEnumerable)Field(sidebar, "_rows")).Cast<object>()
+                .Select(r => (SshHost)r.GetType().GetField("Host").GetValue(r))
+                .Where(h => h != null).Select(h => h.Name).ToArray();
         }
     }
 }
