@@ -181,7 +181,8 @@ namespace SelnoNex
             Controls.Add(statusBar);
 
             // Checked every 15 s, so auto-lock fires up to 15 s after the idle limit has passed.
-            _lockTimer = new Timer { Interval = 15000 };
+            // In components, so disposing the window stops it.
+            _lockTimer = new Timer(components) { Interval = 15000 };
             _lockTimer.Tick += (s, e) => CheckAutoLock();
             _lockTimer.Start();
 
@@ -773,6 +774,8 @@ namespace SelnoNex
             _sidebar.SetConnected(live.Host.Id, false);
             if (live.Term != null) { live.Term.Connected = false; live.Term.Dispose(); }
             live.Sftp?.Dispose();
+            // The workspace goes too, with the splitter, and leaves _content.
+            live.Workspace?.Dispose();
             SyncRecordButton();
         }
 

@@ -16,6 +16,7 @@ namespace SelnoNex.Core
         private int _selected = -1;
         private bool _hover;
         private bool _open;
+        private ToolStripDropDown _drop;
 
         public event EventHandler SelectedIndexChanged;
 
@@ -115,7 +116,9 @@ namespace SelnoNex.Core
         private void ShowDrop()
         {
             if (_open) return;
-            var menu = new ToolStripDropDown();
+            // Only the newest dropdown is kept; the one before it goes now, the last with the box.
+            if (_drop != null) _drop.Dispose();
+            var menu = _drop = new ToolStripDropDown();
             Theme.StyleMenu(menu);
             menu.Padding = new Padding(6);
             menu.MinimumSize = new Size(Width, 0);
@@ -146,6 +149,12 @@ namespace SelnoNex.Core
             _open = true;
             Invalidate();
             menu.Show(this, new Point(0, Height - 1));
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && _drop != null) _drop.Dispose();
+            base.Dispose(disposing);
         }
     }
 
@@ -295,7 +304,9 @@ namespace SelnoNex.Core
                         form.Close();
                     };
                     form.Controls.Add(secondary);
-                    var esc = new Button { DialogResult = DialogResult.Cancel, Visible = false };
+                    // Zero-size rather than hidden: a hidden button can't be clicked, so Esc and
+                    // Enter would do nothing.
+                    var esc = new Button { DialogResult = buttons == MessageBoxButtons.YesNo ? DialogResult.No : DialogResult.Cancel, Size = Size.Empty };
                     form.CancelButton = esc;
                     form.Controls.Add(esc);
                     if (buttons == MessageBoxButtons.YesNo)
@@ -305,7 +316,7 @@ namespace SelnoNex.Core
                 }
 
                 form.Controls.Add(primary);
-                var enter = new Button { DialogResult = DialogResult.OK, Visible = false };
+                var enter = new Button { DialogResult = buttons == MessageBoxButtons.YesNo ? DialogResult.Yes : DialogResult.OK, Size = Size.Empty };
                 form.AcceptButton = enter;
                 form.Controls.Add(enter);
 

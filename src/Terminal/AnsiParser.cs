@@ -254,13 +254,14 @@ namespace SelnoNex.Terminal
         {
             char c = (char)b;
             // '?' marks a DEC private mode and sends the final byte to Private. A sequence with
-            // '>', '=' or '!' is ignored whole, so ESC [ > 4 ; 2 m does not act as SGR 4;2.
+            // '<', '>', '=', '!' or a ':' sub-parameter is ignored whole, so ESC [ > 4 ; 2 m does
+            // not act as SGR 4;2, and ESC [ < u and ESC [ 4 : 3 m print nothing.
             if (c == '?')
             {
                 _csiQ = true;
                 return;
             }
-            if (c == '>' || c == '=' || c == '!')
+            if (c == '<' || c == '>' || c == '=' || c == '!' || c == ':')
             {
                 _csiPrivate = c;
                 return;

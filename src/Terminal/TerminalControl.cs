@@ -451,6 +451,9 @@ namespace SelnoNex.Terminal
         protected override void OnMouseUp(MouseEventArgs e)
         {
             _selecting = false;
+            // A click that did not drag selects nothing, so right-click and Ctrl+C go on to paste
+            // and interrupt.
+            if (e.Button == MouseButtons.Left && _selStart == _selEnd) { _selStart = _selEnd = new Point(-1, -1); Invalidate(); }
             if (e.Button == MouseButtons.Left && CopyOnSelect) CopySelection();
             base.OnMouseUp(e);
         }
@@ -596,8 +599,8 @@ namespace SelnoNex.Terminal
                 case Keys.F11: return "\x1b[23~";
                 case Keys.F12: return "\x1b[24~";
                 default:
-                    // Ctrl+буква
-                    if (e.Control && e.KeyCode >= Keys.A && e.KeyCode <= Keys.Z && !e.Shift)
+                    // Ctrl+буква; Ctrl+Alt is AltGr, whose character comes through OnKeyPress.
+                    if (e.Control && e.KeyCode >= Keys.A && e.KeyCode <= Keys.Z && !e.Shift && !e.Alt)
                         return ((char)(e.KeyCode - Keys.A + 1)).ToString();
                     return null; // печатное - в OnKeyPress
             }

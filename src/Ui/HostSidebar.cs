@@ -13,8 +13,7 @@ namespace SelnoNex.Ui
         public event Action<SshHost> ConnectHost, EditHost, DeleteHost, DuplicateHost, OpenSftp;
         public event Action AddHost;
         /// <summary>
-        /// Rebuild can shrink _rows while _selected keeps an old index, hence the range check. A
-        /// group header row yields null because it has no Host.
+        /// -1 (nothing selected) yields null, and so does a group header row, which has no Host.
         /// </summary>
         public SshHost SelectedHost => _selected >= 0 && _selected < _rows.Count ? _rows[_selected].Host : null;
 
@@ -102,6 +101,7 @@ namespace SelnoNex.Ui
 
         private void Rebuild()
         {
+            var selected = SelectedHost;
             _rows.Clear();
             // An empty or whitespace query matches every host.
             var q = (_search.Text ?? "").Trim().ToLowerInvariant();
@@ -117,6 +117,10 @@ namespace SelnoNex.Ui
                 if (_collapsed.Contains(g.Key)) continue;
                 foreach (var h in g.OrderBy(x => x.DisplayName)) _rows.Add(new Row { Host = h, Group = g.Key });
             }
+            // The selection follows its host to the host's new row, or is gone with it; the hover
+            // waits for the next mouse move.
+            _selected = selected == null ? -1 : _rows.FindIndex(r => r.Host == selected);
+            _hover = -1;
             LayoutRows();
         }
 

@@ -40,9 +40,10 @@ namespace SelnoNex.Ui
             var i = _tabs.IndexOf(tab);
             if (i < 0) return;
             _tabs.RemoveAt(i);
-            // This only clamps when the index runs past the end. Removing a tab before the
-            // selected one leaves the index unchanged, so the selection moves to the tab that slid
-            // into that slot. An empty list gives -1.
+            // Removing a tab before the selected one shifts the index with it, so the same tab
+            // stays selected. Removing the selected tab selects the one that slid into its slot,
+            // or the new last one at the end. An empty list gives -1.
+            if (i < _selected) _selected--;
             if (_selected >= _tabs.Count) _selected = _tabs.Count - 1;
             // This is raised on every removal, even if the selected tab is unchanged, and with
             // null once no tabs remain.

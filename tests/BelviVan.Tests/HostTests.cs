@@ -93,7 +93,23 @@ namespace SelnoNex.Tests
                 search.Text = "";
                 // Hosts without a group go under "Общее".
                 Assert.Equal(new[] { "Prod", "web-01", "Общее", "backup" }, AllRows(sidebar));
+
+                // The selection follows its host to a new row, and goes when the host is filtered out.
+                Click(sidebar, 3);
+                search.Text = "back";
+                Assert.Same(other, sidebar.SelectedHost);
+                search.Text = "web";
+                Assert.Null(sidebar.SelectedHost);
             }
+        }
+
+        private static void Click(HostSidebar sidebar, int row)
+        {
+            var rows = (IList)Field(sidebar, "_rows");
+            var bounds = (System.Drawing.Rectangle)rows[row].GetType().GetField("Bounds").GetValue(rows[row]);
+            var args = new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.Left, 1, bounds.X + 20, bounds.Y + 20, 0);
+            typeof(HostSidebar).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic, null,
+                new[] { typeof(object), args.GetType() }, null).Invoke(sidebar, new object[] { null, args });
         }
 
         private static object Field(object target, string name)

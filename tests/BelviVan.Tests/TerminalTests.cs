@@ -1,5 +1,9 @@
+using System.Collections.Generic;
+using System.Reflection;
 using System.Text;
+using System.Windows.Forms;
 using SelnoNex.Terminal;
+using SelnoNex.Ui;
 using Xunit;
 
 namespace SelnoNex.Tests
@@ -153,6 +157,71 @@ namespace SelnoNex.Tests
             Feed(buf, p, E + "[1;2H" + E + "[44m" + E + "[K");
             Assert.Equal("a", Row(buf, 0));
             Assert.Equal(4, buf.Get(5, 0).Bg);
+        }
+
+        [Fact]
+        public void MarkedAndSubParameterSequencesPrintNothing()
+        {
+            var buf = Term(20, 2, "A" + E + "[4:3mB" + E + "[0m C" + E + "[<uD E" + E + "[>4;2mF" + E + "[0m G" + E + "[2 qH");
+
+            Assert.Equal("AB CD EF GH", Row(buf, 0));
+            Assert.False(buf.Get(1, 0).Underline);
+            Assert.False(buf.Get(7, 0).Underline);
+        }
+
+        [Fact]
+        public void ModifiersAltGrAndClicksKeepWhatTheUserMeant()
+        {
+            using (var term = new TerminalControl { CopyCtrlC = true })
+            {
+                var sent = new List<string>();
+                term.DataReady += data => sent.Add(Encoding.UTF8.GetString(data));
+                var text = new StringBuilder();
+                for (int i = 0; i < 60; i++) text.Append("line").Append(i).Append("\r\n");
+                byte[] bytes = Encoding.UTF8.GetBytes(text.ToString());
+                term.Feed(bytes, bytes.Length);
+
+                // Ctrl pressed alone on the way to Ctrl+Shift+C leaves the view in history.
+                Call(term, "OnKeyDown", new KeyEventArgs(Keys.Shift | Keys.PageUp));
+                Call(term, "OnKeyDown", new KeyEventArgs(Keys.Control | Keys.ControlKey));
+                Assert.Equal(term.Rows - 1, (int)typeof(TerminalControl).GetField("_viewOff", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(term));
+
+                // AltGr comes as Ctrl+Alt: its character is typed, not a control byte.
+                var altGr = new KeyEventArgs(Keys.Control | Keys.Alt | Keys.Q);
+                Call(term, "OnKeyDown", altGr);
+                Assert.False(altGr.SuppressKeyPress);
+                Call(term, "OnKeyPress", new KeyPressEventArgs('@'));
+                Assert.Equal(new[] { "@" }, sent);
+
+                // A click on a letter selects nothing, so Ctrl+C still interrupts.
+                var click = new MouseEventArgs(MouseButtons.Left, 1, 14, 14, 0);
+                Call(term, "OnMouseDown", click);
+                Call(term, "OnMouseUp", click);
+                Call(term, "OnKeyDown", new KeyEventArgs(Keys.Control | Keys.C));
+                Assert.Equal(new[] { "@", "\u0003" }, sent);
+            }
+        }
+
+        [Fact]
+        public void ClosingATabLeftOfTheSelectedOneKeepsTheSelection()
+        {
+            using (var tabs = new SessionTabs())
+            {
+                var a = new SessionTab { Title = "a" };
+                var b = new SessionTab { Title = "b" };
+                tabs.Add(a);
+                tabs.Add(b);
+                tabs.Add(new SessionTab { Title = "c" });
+                tabs.SelectIndex(1);
+
+                tabs.Remove(a);
+                Assert.Same(b, tabs.Selected);
+            }
+        }
+
+        private static void Call(object target, string method, object args)
+        {
+            target.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(target, new[] { args });
         }
     }
 }
