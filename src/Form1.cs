@@ -32,12 +32,12 @@ namespace SelnoNex
         private static readonly object EditSnippetsItem = new SnippetMenuAction();
         private readonly Timer _lockTimer;
         private readonly DarkButton _recBtn;
-        private readonly Label _stats2;
+        private readonly Label _statusBarStats;
         private readonly Panel _toolbar;
         private readonly DarkButton[] _toolButtons;
         /// <summary>
         /// True while the toolbar has room for the stats label. When false, the same text is
-        /// mirrored into _stats2 in the status bar.
+        /// mirrored into _statusBarStats in the status bar.
         /// </summary>
         private bool _statsInToolbar = true;
         private FormWindowState _lastState;
@@ -162,7 +162,7 @@ namespace SelnoNex
                 Font = Theme.UiSmall, TextAlign = ContentAlignment.MiddleLeft,
                 Padding = new Padding(14, 0, 0, 0)
             };
-            _stats2 = new Label
+            _statusBarStats = new Label
             {
                 Dock = DockStyle.Right, AutoSize = false, Width = 260,
                 BackColor = Theme.Sidebar, ForeColor = Theme.Muted, Font = Theme.UiSmall,
@@ -170,7 +170,7 @@ namespace SelnoNex
                 Visible = false
             };
             statusBar.Controls.Add(_status);
-            statusBar.Controls.Add(_stats2);
+            statusBar.Controls.Add(_statusBarStats);
 
             actions.Controls.Add(_content);
             actions.Controls.Add(_tabs);
@@ -347,7 +347,7 @@ namespace SelnoNex
             _stats.Visible = showStats;
             if (showStats)
                 _stats.Bounds = new Rectangle(snipLeft - margin - statsW, 10, statsW, 40);
-            SyncStats2();
+            SyncStatusBarStats();
         }
 
         private static string StatsSample() { return "9999 ms   ·   400×120   ·   UTF-8"; }
@@ -977,7 +977,7 @@ namespace SelnoNex
             {
                 _stats.Text = "";
                 _stats.ForeColor = Theme.Muted;
-                SyncStats2();
+                SyncStatusBarStats();
                 return;
             }
             string lat = live.LatencyMs.HasValue ? live.LatencyMs.Value + " ms" : "… ms";
@@ -988,17 +988,17 @@ namespace SelnoNex
             else if (live.LatencyMs.Value <= 40) _stats.ForeColor = Theme.Success;
             else if (live.LatencyMs.Value <= 120) _stats.ForeColor = Theme.Warning;
             else _stats.ForeColor = Theme.Danger;
-            SyncStats2();
+            SyncStatusBarStats();
         }
 
-        private void SyncStats2()
+        private void SyncStatusBarStats()
         {
-            if (_stats2 == null) return;
-            _stats2.Text = _stats.Text;
-            _stats2.ForeColor = _stats.ForeColor;
+            if (_statusBarStats == null) return;
+            _statusBarStats.Text = _stats.Text;
+            _statusBarStats.ForeColor = _stats.ForeColor;
             // The status-bar copy is shown only when the toolbar has no room and there is text to
             // show.
-            _stats2.Visible = !_statsInToolbar && !string.IsNullOrEmpty(_stats.Text);
+            _statusBarStats.Visible = !_statsInToolbar && !string.IsNullOrEmpty(_stats.Text);
         }
 
         private void PaintEmpty(object sender, PaintEventArgs e)

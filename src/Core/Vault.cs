@@ -610,11 +610,11 @@ namespace SelnoNex.Core
                 if (cipherLen < 0 || cipherLen > 64 * 1024 * 1024) throw new InvalidDataException("cipher");
                 cipher = r.ReadBytes(cipherLen);
                 dataMac = r.ReadBytes(32);
-                int sealBodyEnd = (int)ms.Position;
+                int bodyEnd = (int)ms.Position;
                 headerMac = r.ReadBytes(32);
 
-                var body = new byte[sealBodyEnd];
-                Buffer.BlockCopy(all, 0, body, 0, sealBodyEnd);
+                var body = new byte[bodyEnd];
+                Buffer.BlockCopy(all, 0, body, 0, bodyEnd);
                 // Constant-time header MAC check; mismatch == corruption.
                 if (!CryptoService.FixedEquals(CryptoService.Hmac(CryptoService.HeaderMacKey(header.Salt), body), headerMac))
                 {

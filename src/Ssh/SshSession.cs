@@ -113,7 +113,7 @@ namespace SelnoNex.Ssh
                 throw Readable(ex);
             }
 
-            _reader = new Thread(ReadLoop) { IsBackground = true, Name = "ssh-read " + _host.Address };
+            _reader = new Thread(OutputLoop) { IsBackground = true, Name = "ssh-read " + _host.Address };
             _reader.Start();
             lock (_gate)
             {
@@ -202,7 +202,7 @@ namespace SelnoNex.Ssh
             Disconnect();
         }
 
-        private void ReadLoop()
+        private void OutputLoop()
         {
             var shell = _shell;
             var buf = new byte[ReadBufferSize];
