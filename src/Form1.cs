@@ -279,15 +279,15 @@ namespace SelnoNex
             int snipW = 188;
             int statsMin = 150;
             var sample = StatsSample();
-            var ms = System.Windows.Forms.TextRenderer.MeasureText(sample, Theme.UiSmall);
+            var ms = TextRenderer.MeasureText(sample, Theme.UiSmall);
             // The stats label is sized for the widest expected text, not the current one, so the
             // layout does not jump as latency changes.
             int statsW = Math.Max(statsMin, ms.Width + 12);
 
             // Ширина каждой кнопки — ровно под свой текст (без больших пустот).
             int[] natural = _toolButtons.Select(b =>
-                Math.Max(System.Windows.Forms.TextRenderer.MeasureText(b.Text, b.Font).Width,
-                         System.Windows.Forms.TextRenderer.MeasureText("● Rec", b.Font).Width)).ToArray();
+                Math.Max(TextRenderer.MeasureText(b.Text, b.Font).Width,
+                         TextRenderer.MeasureText("● Rec", b.Font).Width)).ToArray();
 
             int[] widths = new int[_toolButtons.Length];
             // step = { padding, gap }. Padding 0 means a fixed 118 px button. Otherwise each
@@ -916,7 +916,7 @@ namespace SelnoNex
                 // With no directory in the path, the folder falls back to "logs" beside the
                 // executable.
                 if (string.IsNullOrEmpty(dir)) dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs");
-                if (!System.IO.Directory.Exists(dir)) System.IO.Directory.CreateDirectory(dir);
+                if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
                 {
                     FileName = dir, UseShellExecute = true

@@ -1,6 +1,4 @@
 using System.Drawing;
-using System.Drawing.Text;
-using Newtonsoft.Json;
 
 namespace SelnoNex.Terminal
 {

@@ -25,7 +25,7 @@ namespace SelnoNex.Terminal
         private readonly Timer _paintCoalesce;
         private bool _paintPending;
         private readonly StringFormat _glyph;
-        private readonly SelnoNex.Core.DarkScrollBar _scroll;
+        private readonly DarkScrollBar _scroll;
         private int _viewOff;                 // >0 смотрим историю
         private bool _filterAdded;
         private TermTheme _theme = TermThemes.Current;
@@ -55,7 +55,7 @@ namespace SelnoNex.Terminal
 
             _buffer = new TerminalBuffer(80, 24);
             _parser = new AnsiParser(_buffer);
-            _scroll = new SelnoNex.Core.DarkScrollBar { Dock = DockStyle.Right, Width = Pad };
+            _scroll = new DarkScrollBar { Dock = DockStyle.Right, Width = Pad };
             // The bar runs from 0 to the history length, with the live screen at Maximum, so the
             // offset is the distance from the bottom. With 500 history lines and Value 480, the
             // view is 20 lines back.
@@ -63,7 +63,7 @@ namespace SelnoNex.Terminal
             Controls.Add(_scroll);
 
             ApplyTheme(TermThemes.Current);
-            ApplyFont(SelnoNex.Core.Theme.Mono);
+            ApplyFont(Theme.Mono);
 
             _blinkTimer = new Timer { Interval = 530 };
             // Мигает только курсор, а не весь экран, иначе терминал мерцает раз в полсекунды
