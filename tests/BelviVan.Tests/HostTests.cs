@@ -9,7 +9,7 @@ using Xunit;
 
 namespace SelnoNex.Tests
 {
-    /// <summary>Issue 5 outside a drawn window: the vault keeps hosts, Clone, HostEditForm's checks.</summary>
+    /// <summary>Hosts outside a drawn window: the vault keeps them, Clone, HostEditForm's checks.</summary>
     public sealed class HostTests : IDisposable
     {
         private readonly string _dir = Path.Combine(Path.GetTempPath(), "belvivan-hosts-" + Guid.NewGuid().ToString("N"));
