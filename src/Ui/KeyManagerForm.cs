@@ -40,7 +40,7 @@ namespace SelnoNex.Ui
 
             // --- список ---
             Controls.Add(Theme.Caption("Ключи в хранилище", 24, 16, 280));
-            Panel box = Frame(new Rectangle(24, 40, 280, 392));
+            Panel box = SnippetsForm.Frame(new Rectangle(24, 40, 280, 392));
             _list = new ListBox
             {
                 Dock = DockStyle.Fill, BackColor = Theme.InputBg, ForeColor = Theme.Text, BorderStyle = BorderStyle.None,
@@ -61,7 +61,7 @@ namespace SelnoNex.Ui
 
             // --- публичный ключ ---
             Controls.Add(Theme.Caption("Публичный ключ · OpenSSH", 324, 16, 452));
-            Panel pubFrame = Frame(new Rectangle(324, 40, 452, 220));
+            Panel pubFrame = SnippetsForm.Frame(new Rectangle(324, 40, 452, 220));
             _public = new TextBox
             {
                 Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, WordWrap = true, ScrollBars = ScrollBars.Vertical,
@@ -82,13 +82,6 @@ namespace SelnoNex.Ui
             Controls.Add(close);
 
             ReloadList(0);
-        }
-
-        private static Panel Frame(Rectangle bounds)
-        {
-            Panel p = new Panel { Bounds = bounds, BackColor = Theme.InputBg, Padding = new Padding(10, 8, 10, 8) };
-            p.Paint += (s, e) => { Theme.Prepare(e.Graphics); Theme.PaintInput(e.Graphics, p.ClientRectangle, false); };
-            return p;
         }
 
         private void ReloadList(int select)

@@ -116,7 +116,7 @@ namespace SelnoNex.Ui
             ReloadList(0);
         }
 
-        private static Panel Frame(Rectangle bounds)
+        internal static Panel Frame(Rectangle bounds)
         {
             Panel p = new Panel { Bounds = bounds, BackColor = Theme.InputBg, Padding = new Padding(10, 8, 10, 8) };
             p.Paint += new PaintEventHandler(delegate(object s, PaintEventArgs e) { Theme.Prepare(e.Graphics); Theme.PaintInput(e.Graphics, p.ClientRectangle, false); });
